@@ -14,9 +14,13 @@ namespace Privobex.Agents
     {
         private static readonly ConcurrentDictionary<Guid, OpenHostedFile> openFiles = new();
 
-        public static async Task<Tuple<Guid, long, byte[]>> OpenFileAsync(string fileName, FileMode fileMode, FileAccess fileAccess, FileShare fileShare)
+        public static Task<Tuple<Guid, long, byte[]>> OpenFileAsync(string fileName, FileMode fileMode, FileAccess fileAccess, FileShare fileShare) => AddFileAsync(OpenHostedFile.Open(fileName, fileMode, fileAccess, fileShare), fileAccess);
+
+        /// <summary>
+        /// Holds an opened file for remote callers and answers with its id, length and first bytes.
+        /// </summary>
+        public static async Task<Tuple<Guid, long, byte[]>> AddFileAsync(OpenHostedFile file, FileAccess fileAccess)
         {
-            var file = OpenHostedFile.Open(fileName, fileMode, fileAccess, fileShare);
             Guid id = Guid.NewGuid();
 
             openFiles.TryAdd(id, file);

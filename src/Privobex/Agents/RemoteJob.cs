@@ -28,7 +28,7 @@ namespace Privobex.Agents
             if (this.JobId != null && this.Agent != null)
                 return this.Agent.SubmitJobDataAsync(this.JobId.Value, data);
             else
-                return Util.CompletedTask;
+                return PrivobexLib.NullTask;
         }
 
         public void Dispose()
@@ -70,7 +70,7 @@ namespace Privobex.Agents
         protected virtual void DataReceived(byte[] data)
         {
         }
-        protected internal virtual Task ProcessDataReceivedFromClientAsync(byte[] data) => Util.CompletedTask;
+        protected internal virtual Task ProcessDataReceivedFromClientAsync(byte[] data) => PrivobexLib.NullTask;
         /// <summary>
         /// This decodes frames built by Log and Post. Sizes come from data.Length, so the stream
         /// must start at the type byte and hold exactly one frame.

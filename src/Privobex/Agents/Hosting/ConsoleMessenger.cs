@@ -70,7 +70,7 @@ namespace Privobex.Agents.Hosting
         private Stream? GetNextMessage()
         {
             if (this.disposed)
-                throw new ObjectDisposedException(nameof(SharedMemoryMessenger));
+                throw new ObjectDisposedException(nameof(ConsoleMessenger));
 
             var chunkBuffer = new byte[4096];
             int length = this.Read(chunkBuffer, 0, 4);

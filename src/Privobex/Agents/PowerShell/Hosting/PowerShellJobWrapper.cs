@@ -42,7 +42,7 @@ public sealed class PowerShellJobWrapper : MarshalByRefObject, IDisposable
 
     private async Task<byte[]> ExecuteJobAsync()
     {
-        var result = await this.job.ExecuteAsync().ConfigureAwait(false);
+        var result = await this.job.ExecuteAsync(default).ConfigureAwait(false);
         using var stream = new MemoryStream();
         this.job.SerializeResponse(stream, result);
         return stream.ToArray();
