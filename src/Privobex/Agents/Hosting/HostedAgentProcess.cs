@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Threading.Tasks;
 
@@ -31,13 +32,17 @@ internal static class HostedAgentProcess
             TempPath = Directory.CreateDirectory(Path.Combine(AgentDirectory, "Temp")).FullName;
         }
 
+        // Commands still running when the end comes are answered before the process ends.
+        var running = new List<Task>();
         using var messenger = new ConsoleMessenger();
         while (await messenger.GetNextMessageAsync().ConfigureAwait(false) is { } message)
         {
+            running.RemoveAll(t => t.IsCompleted);
             if (message.Length > 0)
-                _ = Task.Run(() => RunCommandAsync(messenger, message));
+                running.Add(Task.Run(() => RunCommandAsync(messenger, message)));
         }
 
+        await Task.WhenAll(running).ConfigureAwait(false);
         return 0;
     }
 
