@@ -13,17 +13,17 @@ internal sealed class PushConnectionFactory : IServerConnectionFactory
     public async Task<IServerConnection> OpenConnectionAsync(PrivobexAgentClientBase client, bool isolated, string? userName, SecureString? password, CancellationToken cancellationToken)
     {
         var socket = new Socket(SocketType.Stream, ProtocolType.Tcp);
-        var stream = new NetworkStream(socket, true);
         try
         {
             await socket.ConnectAsync(client.Endpoint.Host, client.Endpoint.Port, cancellationToken).ConfigureAwait(false);
         }
         catch (SocketException ex)
         {
-            stream.Dispose();
+            socket.Dispose();
             throw new AgentConnectionException(AgentConnectionError.ConnectionFailed, $"Cannot connect to the agent at {client.Endpoint.Host}:{client.Endpoint.Port}: {ex.Message}", ex);
         }
 
+        var stream = new NetworkStream(socket, true);
         // The agent answers the key with one byte, 1 when it accepts it; it closes when it refuses.
         await StreamServerConnection.WriteMessageAsync(stream, PrivobexLib.UTF8Encoding.GetBytes(client.Endpoint.Key ?? string.Empty), cancellationToken).ConfigureAwait(false);
         var answer = new byte[1];
