@@ -79,8 +79,7 @@ public sealed class MetaAgentClient : PrivobexAgentClientBase
     public async Task UpdateAgentAsync(AgentType agentType, IEnumerable<string> assemblyFileNames, IEnumerable<string> updatedExtensionFileNames, IEnumerable<string> deletedExtensionNames, string? instanceId)
     {
         var assemblies = new List<UpdateAgentCommand.UpdateFile>();
-        // Concat with itself makes each assembly file be read, compressed and added twice.
-        foreach (var assemblyFileName in assemblyFileNames.Concat(assemblyFileNames))
+        foreach (var assemblyFileName in assemblyFileNames)
         {
             // The source is disposed at the end of each pass; the compressed copy stays open
             // because the command still has to send it.
