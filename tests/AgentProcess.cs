@@ -46,6 +46,5 @@ internal sealed class AgentProcess : IDisposable
     {
         this.Process.Kill(true);
         this.Process.WaitForExit();
-        this.Process.Dispose();
     }
 }

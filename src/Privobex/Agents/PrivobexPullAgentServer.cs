@@ -148,10 +148,10 @@ public abstract class PrivobexPullAgentServer : IDisposable, ILogSink, IServerCo
         // Validation runs before registration, so a connection rejected by ValidateConnectionAsync
         // never becomes reachable through WaitForConnectionAsync.
         await this.ValidateConnectionAsync(hostIdentifier, connection, cancellationToken).ConfigureAwait(false);
-        // Dictionary.Add throws if the same agent is already registered, so a second connection
-        // for one agent fails here instead of replacing the first.
+        // An agent's new connection replaces its old one; HandleDisconnected removes by instance,
+        // so the old connection's end leaves the new one registered.
         lock (this.openConnections)
-            this.openConnections.Add(hostIdentifier, connection);
+            this.openConnections[hostIdentifier] = connection;
     }
     internal void HandleDisconnected(PullServerConnection connection)
     {
