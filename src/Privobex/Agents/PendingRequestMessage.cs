@@ -16,6 +16,8 @@ namespace Privobex.Agents
 
         public System.Guid Id { get; }
         public AgentCommand RequestCommand { get; }
-        public TaskCompletionSource<object> CompletionSource { get; } = new();
+        // Callers resume off the thread that reads the answers, so a caller that blocks on its next
+        // command cannot stop that answer from being read.
+        public TaskCompletionSource<object> CompletionSource { get; } = new(TaskCreationOptions.RunContinuationsAsynchronously);
     }
 }

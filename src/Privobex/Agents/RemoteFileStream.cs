@@ -150,6 +150,7 @@ namespace Privobex.Agents
 
             // The position advances only once the agent has accepted the write.
             this.currentPosition += count;
+            this.fileLength = Math.Max(this.fileLength, this.currentPosition);
         }
         protected override void Dispose(bool disposing)
         {
