@@ -2,19 +2,32 @@ using System.Security.Cryptography;
 
 namespace Privobex.Agents.Tests;
 
-public class LinuxFileTests
+public sealed class LinuxFileTests : IDisposable
 {
+    private readonly TestPullServer server = TestPullServer.Listen();
+    private readonly string directory = AgentProcess.NewDirectory();
+    private readonly AgentProcess agent;
+    private readonly RemoteLinuxFileOperationsExecuter files;
+
+    public LinuxFileTests()
+    {
+        this.agent = this.server.Dial("agent-1", this.directory);
+        this.files = new RemoteLinuxFileOperationsExecuter(this.server.GetAgent(AgentType.HostedAgent, TestPullServer.Id("agent-1")));
+    }
+
+    public void Dispose()
+    {
+        this.agent.Dispose();
+        this.server.Dispose();
+    }
+
     [Fact]
     public async Task WritesAndReadsBackAFile()
     {
-        using var server = TestPullServer.Listen();
-        var directory = AgentProcess.NewDirectory();
-        using var agent = server.Dial("agent-1", directory);
-        var files = new RemoteLinuxFileOperationsExecuter(server.GetAgent(AgentType.HostedAgent, TestPullServer.Id("agent-1")));
-        var path = Path.Combine(directory, "data.bin");
+        var path = Path.Combine(this.directory, "data.bin");
         var data = RandomNumberGenerator.GetBytes(100 * 1024);
 
-        using (var stream = await files.OpenFileAsync(path, FileMode.Create, FileAccess.Write, 0b110_100_000))
+        using (var stream = await this.files.OpenFileAsync(path, FileMode.Create, FileAccess.Write, 0b110_100_000))
         {
             stream.Write(data, 0, 70000);
             await stream.WriteAsync(data.AsMemory(70000));
@@ -22,7 +35,7 @@ public class LinuxFileTests
 
         Assert.Equal(data, File.ReadAllBytes(path));
         Assert.Equal(UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.GroupRead, File.GetUnixFileMode(path));
-        using (var stream = await files.OpenFileAsync(path, FileMode.Open, FileAccess.Read, 0))
+        using (var stream = await this.files.OpenFileAsync(path, FileMode.Open, FileAccess.Read, 0))
         {
             var read = new byte[data.Length];
             stream.ReadExactly(read);
@@ -38,15 +51,11 @@ public class LinuxFileTests
     [Fact]
     public async Task SetsModesAndLength()
     {
-        using var server = TestPullServer.Listen();
-        var directory = AgentProcess.NewDirectory();
-        using var agent = server.Dial("agent-1", directory);
-        var files = new RemoteLinuxFileOperationsExecuter(server.GetAgent(AgentType.HostedAgent, TestPullServer.Id("agent-1")));
-        var folder = Path.Combine(directory, "sub");
+        var folder = Path.Combine(this.directory, "sub");
         var path = Path.Combine(folder, "text.txt");
 
-        await files.CreateDirectoryAsync(folder, 0b111_101_000);
-        using (var stream = await files.OpenFileAsync(path, FileMode.CreateNew, FileAccess.ReadWrite, 0b110_000_000))
+        await this.files.CreateDirectoryAsync(folder, 0b111_101_000);
+        using (var stream = await this.files.OpenFileAsync(path, FileMode.CreateNew, FileAccess.ReadWrite, 0b110_000_000))
         {
             stream.Write("0123456789"u8);
             stream.Position = 0;
@@ -55,7 +64,7 @@ public class LinuxFileTests
             stream.SetLength(4);
         }
 
-        await files.SetFileModeAsync(path, 0b100_100_100);
+        await this.files.SetFileModeAsync(path, 0b100_100_100);
         Assert.Equal(UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute | UnixFileMode.GroupRead | UnixFileMode.GroupExecute, File.GetUnixFileMode(folder));
         Assert.Equal("0123", File.ReadAllText(path));
         Assert.Equal(UnixFileMode.UserRead | UnixFileMode.GroupRead | UnixFileMode.OtherRead, File.GetUnixFileMode(path));
@@ -64,12 +73,8 @@ public class LinuxFileTests
     [Fact]
     public async Task OpeningAMissingFileFailsWithTheAgentsMessage()
     {
-        using var server = TestPullServer.Listen();
-        var directory = AgentProcess.NewDirectory();
-        using var agent = server.Dial("agent-1", directory);
-        var files = new RemoteLinuxFileOperationsExecuter(server.GetAgent(AgentType.HostedAgent, TestPullServer.Id("agent-1")));
 
-        var ex = await Assert.ThrowsAsync<InvalidOperationException>(() => files.OpenFileAsync(Path.Combine(directory, "missing.txt"), FileMode.Open, FileAccess.Read, 0));
+        var ex = await Assert.ThrowsAsync<InvalidOperationException>(() => this.files.OpenFileAsync(Path.Combine(this.directory, "missing.txt"), FileMode.Open, FileAccess.Read, 0));
         Assert.Contains("missing.txt", ex.Message);
     }
 }
