@@ -56,10 +56,10 @@ internal class StreamServerConnection : IServerConnection
         message.Write(request.Id.ToByteArray());
         command.WriteRequest(message);
 
-        this.pendingRequests[request.Id] = request;
         await this.sendLock.WaitAsync(cancellationToken).ConfigureAwait(false);
         try
         {
+            this.pendingRequests[request.Id] = request;
             if (this.closed)
                 throw new IOException("The connection is closed.");
             await WriteMessageAsync(this.stream, message.ToArray(), cancellationToken).ConfigureAwait(false);
