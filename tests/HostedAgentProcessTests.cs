@@ -36,6 +36,17 @@ public class HostedAgentProcessTests
         Assert.Equal(0, agent.Process.ExitCode);
     }
 
+    [Fact]
+    public void EndOfInputInsideAMessageEnds()
+    {
+        using var agent = new AgentProcess("Privobex.Agents");
+
+        agent.Process.StandardInput.Write("1400000011");
+        agent.Process.StandardInput.Close();
+        Assert.True(agent.Process.WaitForExit(10000));
+        Assert.Equal(0, agent.Process.ExitCode);
+    }
+
     /// <summary>
     /// Writes a request as hex and returns its answer after the request's id.
     /// </summary>

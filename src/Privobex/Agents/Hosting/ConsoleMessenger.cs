@@ -78,6 +78,9 @@ namespace Privobex.Agents.Hosting
             while (written < 4)
             {
                 var read = this.Read(chunkBuffer, written, 4 - written);
+                // Standard input has ended: there are no more messages.
+                if (read == 0)
+                    return null;
                 written += read;
             }
 
@@ -92,6 +95,8 @@ namespace Privobex.Agents.Hosting
             do
             {
                 var available = this.Read(chunkBuffer, 0, Math.Min(chunkBuffer.Length, messageLength - written));
+                if (available == 0)
+                    return null;
                 written += available;
                 stream.Write(chunkBuffer, 0, available);
             }
