@@ -97,7 +97,7 @@ public abstract class PrivobexPullAgentServer : IDisposable, ILogSink, IServerCo
         // Pull clients carry no real address; the endpoint only holds the agent's unique key,
         // which OpenConnectionAsync later turns back into an identifier to find the dialled-in
         // connection.
-        return new PrivobexAgentClient(agentType, new AgentEndpoint("<pull>", 65535, null, identifier.UniqueKey), this);
+        return new PrivobexAgentClient(agentType, new AgentEndpoint("<pull>", IPEndPoint.MaxPort, null, identifier.UniqueKey), this);
     }
 
     /// <summary>
@@ -109,7 +109,7 @@ public abstract class PrivobexPullAgentServer : IDisposable, ILogSink, IServerCo
     {
         if (identifier == null)
             throw new ArgumentNullException(nameof(identifier));
-        return new MetaAgentClient(new AgentEndpoint("<pull>", 65535, null, identifier.UniqueKey), this);
+        return new MetaAgentClient(new AgentEndpoint("<pull>", IPEndPoint.MaxPort, null, identifier.UniqueKey), this);
     }
 
     /// <summary>

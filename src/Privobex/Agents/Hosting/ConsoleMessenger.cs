@@ -73,8 +73,7 @@ namespace Privobex.Agents.Hosting
                 throw new ObjectDisposedException(nameof(ConsoleMessenger));
 
             var chunkBuffer = new byte[4096];
-            int length = this.Read(chunkBuffer, 0, 4);
-            int written = length;
+            int written = this.Read(chunkBuffer, 0, 4);
             while (written < 4)
             {
                 var read = this.Read(chunkBuffer, written, 4 - written);
