@@ -102,7 +102,6 @@ public sealed class MetaAgentClient : PrivobexAgentClientBase
             extensions.Add(new UpdateAgentCommand.UpdateFile(Path.GetFileName(extensionFileName), File.GetLastWriteTimeUtc(extensionFileName), File.OpenRead(extensionFileName)));
         }
         foreach (var extensionAssemblyName in deletedExtensionNames)
-        
         {
             // A null stream marks the extension as deleted; the current UTC time stands in for its
             // timestamp.
@@ -144,7 +143,7 @@ public sealed class MetaAgentClient : PrivobexAgentClientBase
             var targetStream = new TemporaryStream();
             // Fastest level keeps compression time down for large packages, at the cost of bigger
             // payloads.
-            using (var gzipStream = new GZipStream(targetStream, System.IO.Compression.CompressionLevel.Fastest, true))
+            using (var gzipStream = new GZipStream(targetStream, CompressionLevel.Fastest, true))
             {
                 await sourceFileStream.CopyToAsync(gzipStream).ConfigureAwait(false);
             }
@@ -158,7 +157,6 @@ public sealed class MetaAgentClient : PrivobexAgentClientBase
             extensions.Add(new UpdateAgentCommand.UpdateFile(Path.GetFileName(extensionFileName), File.GetLastWriteTimeUtc(extensionFileName), File.OpenRead(extensionFileName)));
         }
         foreach (var extensionAssemblyName in deletedExtensionNames)
-
         {
             // A null stream marks the extension as deleted.
             extensions.Add(new UpdateAgentCommand.UpdateFile(extensionAssemblyName, DateTime.UtcNow, null));

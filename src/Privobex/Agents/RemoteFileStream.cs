@@ -130,7 +130,6 @@ namespace Privobex.Agents
                 {
                     FileId = this.fileId,
                     Length = value
-
                 }).GetAwaiter().GetResult();
 
             // This is updated only after the agent command completes. If the command throws, the
